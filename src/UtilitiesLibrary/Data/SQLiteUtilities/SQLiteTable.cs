@@ -24,6 +24,41 @@ namespace UtilitiesLibrary.Data.SQLiteUtilities
         }
     }
 
+    /// <summary>
+    /// One row of a Table, a cell per column. A cell left unset, as ReadTable leaves a NULL, reads
+    /// as null.
+    /// </summary>
+    public class TableRow
+    {
+        private readonly Table table;
+        private readonly object[] cells;
+
+        public TableRow(Table table)
+        {
+            this.table = table;
+            this.cells = new object[table.Columns.Count];
+        }
+
+        public object this[int index]
+        {
+            get { return this.cells[index]; }
+            set { this.cells[index] = value; }
+        }
+
+        /// <summary>
+        /// Converts the named cell through ValueConverter. A null cell or an unknown column gives
+        /// defaultValue.
+        /// </summary>
+        public T Get<T>(string columnName, T defaultValue)
+        {
+            TableColumn column = this.table.Columns[columnName];
+            if (column == null)
+                return defaultValue;
+
+            return ValueConverter.ChangeType<T>(this.cells[column.Index], defaultValue);
+        }
+    }
+
     public class TableColumn
     {
         public int Index { get; private set; }
