@@ -123,8 +123,6 @@ namespace Dornebex.LogUtility
 						NextClean = AutoDeleteRowsEach;
 						AutoDeleteRows(db);
 					}
-
-					break;
 				}
 			}
 			finally

@@ -169,7 +169,7 @@ namespace UtilitiesLibrary.Data.SQLiteUtilities
             {
                 for (int i = 0; i < table.Rows.Count; i++)
                 {
-                    String col = table.Rows[i][2] as String;
+                    String col = table.Rows[i][1] as String;
                     if (alias.Equals(col, StringComparison.InvariantCultureIgnoreCase))
                     {
                         return false;
@@ -590,9 +590,14 @@ namespace UtilitiesLibrary.Data.SQLiteUtilities
 
         public async Task<int> GetCountAsync(string table, string condition, params object[] args)
         {
-            // Unlike GetCount, an empty condition here is not special-cased, so the SQL ends in a
-            // bare WHERE.
-            return await GetCountAsync(GetCommand(string.Format("SELECT * FROM {0} WHERE {1}", table, condition), args));
+            if (string.IsNullOrEmpty(condition))
+            {
+                return await GetCountAsync(GetCommand(string.Format("SELECT * FROM {0}", table)));
+            }
+            else
+            {
+                return await GetCountAsync(GetCommand(string.Format("SELECT * FROM {0} WHERE {1}", table, condition), args));
+            }
         }
 
         /// <summary>
