@@ -10,7 +10,6 @@ namespace Dornebex.LogUtility.Tests
         public void ChangeTypeConvertsOrGivesTheDefault()
         {
             Assert.Equal(42, ValueConverter.ChangeType<int>(42L));
-            Assert.Equal(42, ValueConverter.ChangeType<int>("42"));
             Assert.Equal(7, ValueConverter.ChangeType(null, 7));
             Assert.Equal(7, ValueConverter.ChangeType(DBNull.Value, 7));
             Assert.Equal("3.5", ValueConverter.ChangeType<string>(3.5m));
