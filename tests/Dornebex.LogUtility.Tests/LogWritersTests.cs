@@ -126,6 +126,22 @@ namespace Dornebex.LogUtility.Tests
         }
 
         [Fact]
+        public void LogServiceWriterResumesCallIdsFromTheFileAfterARestart()
+        {
+            LogServiceWriter first = new LogServiceWriter { Path = folder.Path, Name = "Service", UseDate = false };
+            first.Add(DateTime.UtcNow, LogType.Normal, "before the restart");
+            first.Flush();
+
+            LogServiceWriter second = new LogServiceWriter { Path = folder.Path, Name = "Service", UseDate = false };
+            second.Add(DateTime.UtcNow, LogType.Normal, "after the restart");
+            second.Flush();
+
+            Table logs = Select(second.GetFilename(DateTime.UtcNow), "SELECT CallId FROM Logs ORDER BY Id");
+            Assert.Equal(2, logs.Rows.Count);
+            Assert.True(logs.Rows[1].Get("CallId", 0) > logs.Rows[0].Get("CallId", 0));
+        }
+
+        [Fact]
         public void LogServiceWriterKeepsOneQueryRowPerText()
         {
             LogServiceWriter writer = new LogServiceWriter { Path = folder.Path, Name = "Service", UseDate = false };

@@ -80,9 +80,18 @@ namespace Dornebex.LogUtility
 				{
 					lock (locker)
 					{
-						// Increment under the lock so two threads never get the same id from this
-						// counter.
-						this.globalCallId = this.globalCallId + 1;
+						// A counter at zero is first seeded from today's file, and the seed is this
+						// thread's id, so a restart on the same day does not repeat the file's ids.
+						if (this.globalCallId == 0)
+						{
+							GetDatabase(GetFilename(DateTime.UtcNow)).Dispose();
+						}
+						else
+						{
+							// Increment under the lock so two threads never get the same id from this
+							// counter.
+							this.globalCallId = this.globalCallId + 1;
+						}
 						threadCallId = this.globalCallId;
 						Thread.SetData(callIdSlot, threadCallId);
 					}
@@ -226,12 +235,15 @@ namespace Dornebex.LogUtility
 			db = new SQLiteConnector(filename, System.Data.SQLite.SynchronizationModes.Off, false, true);
 
 			// When the counter is zero, it resumes one past the highest CallId in the file and
-			// gives that value to the current thread.
-			if (this.globalCallId == 0)
+			// gives that value to the current thread, under the lock that CallId increments under.
+			lock (locker)
 			{
-				this.globalCallId = db.GetScalar<int>("SELECT MAX(CallId) FROM Logs") + 1;
+				if (this.globalCallId == 0)
+				{
+					this.globalCallId = db.GetScalar<int>("SELECT MAX(CallId) FROM Logs") + 1;
 
-				Thread.SetData(callIdSlot, this.globalCallId);
+					Thread.SetData(callIdSlot, this.globalCallId);
+				}
 			}
 
 			return db;

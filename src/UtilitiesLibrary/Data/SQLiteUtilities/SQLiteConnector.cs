@@ -715,8 +715,7 @@ namespace UtilitiesLibrary.Data.SQLiteUtilities
                 Execute(string.Format("UPDATE \"{1}\" SET \"{0}\" = zeroblob({3}) WHERE \"{2}\" = " + pkValue.ToString(), blobColumnName, tableName, pkName, allocate.Value));
             }
 
-            var cmd = new SQLiteCommand(string.Format("SELECT \"{0}\" FROM \"{1}\" WHERE \"{0}\" IS NOT NULL AND \"{2}\" = " + pkValue.ToString(), blobColumnName, tableName, pkName), Connection, Transaction);
-
+            using (var cmd = new SQLiteCommand(string.Format("SELECT \"{0}\" FROM \"{1}\" WHERE \"{0}\" IS NOT NULL AND \"{2}\" = " + pkValue.ToString(), blobColumnName, tableName, pkName), Connection, Transaction))
             using (var rowReader = cmd.ExecuteReader(CommandBehavior.SingleRow | CommandBehavior.KeyInfo))
             {
                 if (rowReader.HasRows && rowReader.Read())
@@ -801,12 +800,15 @@ namespace UtilitiesLibrary.Data.SQLiteUtilities
                 // grow while the copy runs.
                 System.Data.SQLite.SQLiteBlob blob = this.GetSQLiteBlob(tableName, blobColumnName, pkName, pkValue, readOnly: false, stream.Length);
 
-                bool result = ImportBlob(stream, blob);
-
-                if (blob != null)
-                    blob.Close();
-
-                return result;
+                try
+                {
+                    return ImportBlob(stream, blob);
+                }
+                finally
+                {
+                    if (blob != null)
+                        blob.Close();
+                }
             }
 
             return false;
