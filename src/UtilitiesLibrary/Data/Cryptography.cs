@@ -364,12 +364,12 @@ namespace UtilitiesLibrary.Data
         /// </summary>
         public static string ToHex(byte[] data)
         {
-            StringBuilder stringBuiler = new StringBuilder(data.Length * 2);
+            StringBuilder stringBuilder = new StringBuilder(data.Length * 2);
             foreach (byte theByte in data)
             {
-                stringBuiler.Append(theByte.ToString("X2"));
+                stringBuilder.Append(theByte.ToString("X2"));
             }
-            return stringBuiler.ToString();
+            return stringBuilder.ToString();
         }
 
         public static string ToHex(string textString, Encoding encoding)

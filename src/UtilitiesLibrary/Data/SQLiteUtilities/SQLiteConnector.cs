@@ -425,7 +425,7 @@ namespace UtilitiesLibrary.Data.SQLiteUtilities
                             // Re-tags the ticks with this connector's DateTimeKind without
                             // shifting the time. For example, 10:00 read as Utc stays 10:00 when
                             // marked Local.
-                            converterList[column.Index] = (SQLiteDataReader r) => new System.DateTime(reader.GetDateTime(column.Index).Ticks, DateTimeKind);
+                            converterList[column.Index] = (SQLiteDataReader r) => new System.DateTime(r.GetDateTime(column.Index).Ticks, DateTimeKind);
                         }
                         else if (column.SQLiteType == "BOOLEAN" || column.SQLiteType == "BOOL" || column.SQLiteType == "BIT")
                         {
@@ -501,8 +501,7 @@ namespace UtilitiesLibrary.Data.SQLiteUtilities
 
         public object GetScalar(string query, params object[] args)
         {
-            object result = GetScalar(GetCommand(query, args));
-            return result;
+            return GetScalar(GetCommand(query, args));
         }
 
         public T GetScalar<T>(string query, params object[] args)
@@ -655,9 +654,7 @@ namespace UtilitiesLibrary.Data.SQLiteUtilities
         {
             using (SQLiteCommand query = command.GetCommand(this))
             {
-                int resut = query.ExecuteNonQuery();
-
-                return resut;
+                return query.ExecuteNonQuery();
             }
         }
 
@@ -670,9 +667,7 @@ namespace UtilitiesLibrary.Data.SQLiteUtilities
         {
             using (SQLiteCommand query = command.GetCommand(this))
             {
-                int resut = await query.ExecuteNonQueryAsync();
-
-                return resut;
+                return await query.ExecuteNonQueryAsync();
             }
         }
 
@@ -720,8 +715,7 @@ namespace UtilitiesLibrary.Data.SQLiteUtilities
             {
                 if (rowReader.HasRows && rowReader.Read())
                 {
-                    var blob = System.Data.SQLite.SQLiteBlob.Create(rowReader, 0, readOnly);
-                    return blob;
+                    return System.Data.SQLite.SQLiteBlob.Create(rowReader, 0, readOnly);
                 }
             }
 
