@@ -190,15 +190,13 @@ namespace Dornebex.LogUtility
 					//Cria Arquivo
 					SQLiteConnector.CreateDatabase(filename, null, 0, System.Data.SQLite.SQLiteJournalModeEnum.Delete);
 
-					var db = new SQLiteConnector(filename, System.Data.SQLite.SynchronizationModes.Normal, false, true);
-
-					db.DateTimePrecision = 3;
-					db.DateTimeKind = System.DateTimeKind.Utc;
-
-					using (SQLiteConnector db2 = db)
+					using (SQLiteConnector db = new SQLiteConnector(filename, System.Data.SQLite.SynchronizationModes.Normal, false, true))
 					{
+						db.DateTimePrecision = 3;
+						db.DateTimeKind = System.DateTimeKind.Utc;
+
 						// Cria Tabela Logs
-						db2.Execute(@"CREATE TABLE IF NOT EXISTS Logs (
+						db.Execute(@"CREATE TABLE IF NOT EXISTS Logs (
 									Id        INTEGER  PRIMARY KEY AUTOINCREMENT
 													   NOT NULL,
 									CreatedAt DATETIME NOT NULL,
@@ -207,7 +205,7 @@ namespace Dornebex.LogUtility
 									Type      TEXT
 								);");
 
-						db2.Execute(@"CREATE INDEX IF NOT EXISTS IX_Logs_CreatedAt ON Logs(CreatedAt COLLATE BINARY)");
+						db.Execute(@"CREATE INDEX IF NOT EXISTS IX_Logs_CreatedAt ON Logs(CreatedAt COLLATE BINARY)");
 					}
 				}
 			}
